@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.ServiceModel;
 using ScApplicationBus;
 using PetitGate;
+using ScDriver;
 
 namespace ScFunctions
 {
