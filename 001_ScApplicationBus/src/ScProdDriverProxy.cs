@@ -101,7 +101,7 @@ namespace ScApplicationBus
                             {
 
                                 // Keys added before a duplicate-key exception stay in all three
-                                // maps. The catch below only logs the failure.
+                                // maps, pointing at this driver's slot.
                                 Avator2Device.Add(avator.Key, Devicese[i]);
                                 Avator2DeviceIndex.Add(avator.Key, i);
                                 Avators.Add(avator.Key, avator.Value);
@@ -111,14 +111,18 @@ namespace ScApplicationBus
 
                         }
 
-                        // The index advances only when nothing threw. A failed driver's slot may
-                        // therefore be overwritten by the next driver.
+                        // The index advances here when nothing threw, and in the catch once the
+                        // slot is filled, so the next driver never overwrites a loaded one.
                         i++;
 
                     }
                     catch (Exception ex)
                     {
                         Console.WriteLine("loader fail: {0},{1}", dev.Value.PhDriverName, ex.Message);
+                        if (Devicese.ContainsKey(i))
+                        {
+                            i++;
+                        }
 
                     }
 
@@ -161,7 +165,10 @@ namespace ScApplicationBus
 
             foreach (var dev in Devicese)
             {
-                devices.Add(dev.Value);
+                // The drivers are held as dynamic; each is described as ScDrvLoader records it.
+                DeviceEntry entry = new DeviceEntry(true, dev.Value.GetType().Assembly.GetName().Name, dev.Value.ScDriverName);
+                entry.DriverVersion = dev.Value.ScDriverVersion;
+                devices.Add(entry);
 
             }
 

@@ -15,7 +15,8 @@ namespace ScApplicationBus
 		public delegate void CallEventHandlerMessage(string mess);
 		public event CallEventHandlerMessage OnMessage;
 
-		private Dictionary<EnumScDriver, ScBaseDriver> DriverList = new Dictionary<EnumScDriver, ScBaseDriver>();
+		// Filled by the boot tasks at the same time, so a concurrent dictionary.
+		private IDictionary<EnumScDriver, ScBaseDriver> DriverList = new System.Collections.Concurrent.ConcurrentDictionary<EnumScDriver, ScBaseDriver>();
 
 		private Dictionary<int, ScBaseDriver>   Cid2DriverMap  = new Dictionary<int, ScBaseDriver>();
 		private Dictionary<int, AvatorEntry>   AvatorList2  = new Dictionary<int, AvatorEntry>();
@@ -280,9 +281,9 @@ namespace ScApplicationBus
 				}
 			}
 			// Every selected engine is created on its own task, and all of them must finish before
-			// the voice list is rebuilt. Each task adds to DriverList, which is a plain
-			// Dictionary, so the tasks write to it concurrently. If a constructor throws, WaitAll
-			// raises an AggregateException, and the list below is left cleared and empty.
+			// the voice list is rebuilt. Each task adds to DriverList, a concurrent dictionary, so
+			// their writes are safe. If a constructor throws, WaitAll raises an
+			// AggregateException, and the list below is left cleared and empty.
 			System.Threading.Tasks.Task.WaitAll(boot.ToArray());
 
 			Cid2DriverMap   .Clear();

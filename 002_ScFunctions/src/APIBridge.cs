@@ -47,7 +47,7 @@ namespace ScFunctions
                 }
                 catch (Exception)
                 {
-                    MessageBox.Show(string.Format("{0}\\n{1}", Properties.Resource.ALERTMESSAGE001_01, Properties.Resource.ALERTMESSAGE001_02),Properties.Resource.ALERTTITLE, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    MessageBox.Show(string.Format("{0}\n{1}", Properties.Resource.ALERTMESSAGE001_01, Properties.Resource.ALERTMESSAGE001_02),Properties.Resource.ALERTTITLE, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 }
 
                 APIListener = new FrontAPIListener();
@@ -328,7 +328,7 @@ namespace ScFunctions
             double cursec = 0.0;
             int cidReal = ReplaceCidMap.ContainsKey(e.cid) ? ReplaceCidMap[e.cid] : e.cid;
             SetParams(e);
-            if (e.filePath == "")
+            if (string.IsNullOrEmpty(e.filePath))
             {
                 if (e.talkTexts != null)
                 {

@@ -149,7 +149,7 @@ namespace ScFunctions
             ea.talkText = talktext;
             ea.talkTexts = null;
             // Stored as given, so a null from the client replaces the empty default set by the
-            // ScEventArgs constructor.
+            // ScEventArgs constructor; APIBridge.Talk plays a null path as it plays an empty one.
             ea.filePath = filepath;
             ea.effect = effects;
             ea.emotion = emotions;
