@@ -77,10 +77,15 @@ namespace PetitGateHttp
             [DataMember]
             public string Password { get; private set; }
             /// <summary>
-            /// DataContractJsonSerializer normally creates objects without running constructors, so
-            /// these defaults may not apply to an object read from JSON.
+            /// DataContractJsonSerializer creates objects without running constructors, so the
+            /// defaults are also set before an object is read from JSON.
             /// </summary>
             public RemoteSeikaServerConfig()
+            {
+                SetDefaults(default(StreamingContext));
+            }
+            [OnDeserializing]
+            private void SetDefaults(StreamingContext context)
             {
                 Url = "http://localhost:7180";
                 // SampleRate becomes the last segment of the /SAVE2/{cid}/{rate} URL; if it is
@@ -109,8 +114,7 @@ namespace PetitGateHttp
                     DataContractJsonSerializerSettings settings = new DataContractJsonSerializerSettings();
                     settings.UseSimpleDictionaryFormat = true;
                     // JSON keys must match the property names Url, SampleRate, User and Password.
-                    // Keys that are left out keep the defaults set by the parameterless
-                    // constructor.
+                    // Keys that are left out keep the defaults set by SetDefaults.
                     remoteconf = new DataContractJsonSerializer(typeof(RemoteSeikaServerConfig), settings).ReadObject(stream) as RemoteSeikaServerConfig;
                     if (remoteconf != null)
                     {
@@ -125,13 +129,12 @@ namespace PetitGateHttp
                 }
                 else
                 {
-                    // Only an explicitly empty string is rejected; an absent or null User passes
-                    // this check.
-                    if (remoteconf.User == "")
+                    // An absent, null or empty User or Password is rejected.
+                    if (string.IsNullOrEmpty(remoteconf.User))
                     {
                         throw new Exception("User definition not found.");
                     }
-                    if (remoteconf.Password == "")
+                    if (string.IsNullOrEmpty(remoteconf.Password))
                     {
                         throw new Exception("Password definition not found.");
                     }
@@ -566,8 +569,6 @@ namespace PetitGateHttp
             private WebRequest SetupWebReq(string path)
             {
                 WebRequest wrObject = WebRequest.Create(new Uri(cfg.Url + path));
-                // A null User or Password compares unequal to "", so a config that leaves them out
-                // still sends a credential built from nulls.
                 if (cfg.User != "" && cfg.Password != "")
                 {
                     wrObject.Credentials = new NetworkCredential(cfg.User, cfg.Password);
@@ -605,9 +606,9 @@ namespace PetitGateHttp
                     {
                         // Get timeframes
                         wav_time = double.Parse(res.Headers["X-Seikaservercompact-Wavtime"]);
-                        // An exact string comparison, so a content type with a charset suffix such
-                        // as "application/json; charset=utf-8" falls through to the WAV branch.
-                        if (res.ContentType == "application/json")
+                        // A JSON answer, with or without a charset suffix such as
+                        // "application/json; charset=utf-8", carries messages.
+                        if (res.ContentType.StartsWith("application/json"))
                         { // DictionaryData
                             Message[] m = rsjs.ReadObject(res.GetResponseStream()) as Message[];
                         }
