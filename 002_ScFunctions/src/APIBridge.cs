@@ -170,6 +170,7 @@ namespace ScFunctions
                     break;
                 }
             }
+            CapCtrl.CapDeviceName = MMDeviceSelectedName;
         }
 
         public void SetMMDeviceCaptureDev(string devName)
