@@ -81,7 +81,7 @@ namespace ScBridge.Tests
         }
 
         [Fact]
-        public void TheConfigKeepsItsDefaultsAndNeedsItsCredentials()
+        public async Task TheConfigKeepsItsDefaultsAndNeedsItsCredentials()
         {
             File.Delete(Config);
             Assert.Throws<Exception>(() => new SeikaServerControl());
@@ -92,7 +92,8 @@ namespace ScBridge.Tests
             TcpListener listener = new TcpListener(IPAddress.Loopback, 7180);
             listener.Start();
             Task.Run(() => control.Version);
-            Assert.True(listener.AcceptTcpClientAsync().Wait(10000));
+            Task<TcpClient> accept = listener.AcceptTcpClientAsync();
+            Assert.Same(accept, await Task.WhenAny(accept, Task.Delay(10000)));
             listener.Stop();
 
             File.WriteAllText(Config, "{\"Url\":\"http://127.0.0.1:1\",\"User\":\"user\"}");
