@@ -105,15 +105,15 @@ namespace ScDriver
 
         public Dictionary<string, Dictionary<string, Dictionary<string, decimal>>> GetAvatorParams2(int cid)
         {
-            return this.Params(cid, EffectRanges.ToDictionary(k => k.Key, v => v.Value[0]), this.Emotions[cid].ToDictionary(k => k, v => EmotionRange[0]));
+            return this.Params(EffectRanges.ToDictionary(k => k.Key, v => v.Value[0]), this.Emotions[cid].ToDictionary(k => k, v => EmotionRange[0]));
         }
 
         public Dictionary<string, Dictionary<string, Dictionary<string, decimal>>> GetAvatorParams_current2(int cid)
         {
-            return this.Params(cid, this.CurrentEffects[cid], this.CurrentEmotions[cid]);
+            return this.Params(this.CurrentEffects[cid], this.CurrentEmotions[cid]);
         }
 
-        private Dictionary<string, Dictionary<string, Dictionary<string, decimal>>> Params(int cid, Dictionary<string, decimal> effects, Dictionary<string, decimal> emotions)
+        private Dictionary<string, Dictionary<string, Dictionary<string, decimal>>> Params(Dictionary<string, decimal> effects, Dictionary<string, decimal> emotions)
         {
             return new Dictionary<string, Dictionary<string, Dictionary<string, decimal>>>
             {
