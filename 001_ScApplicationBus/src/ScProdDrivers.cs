@@ -75,6 +75,8 @@ namespace ScApplicationBus
 			// データ初期化
 			Logs       .Clear();
 			DriverList .Clear();
+			Cid2DriverMap   .Clear();
+			AvatorList2     .Clear();
 
 			// インスタンス並列生成
 			var boot = new List<System.Threading.Tasks.Task>();
@@ -283,11 +285,9 @@ namespace ScApplicationBus
 			// Every selected engine is created on its own task, and all of them must finish before
 			// the voice list is rebuilt. Each task adds to DriverList, a concurrent dictionary, so
 			// their writes are safe. If a constructor throws, WaitAll raises an
-			// AggregateException, and the list below is left cleared and empty.
+			// AggregateException, and the voice map, cleared above, is left empty.
 			System.Threading.Tasks.Task.WaitAll(boot.ToArray());
 
-			Cid2DriverMap   .Clear();
-			AvatorList2     .Clear();
 			// Drivers that report IsAlive as false add no voices, yet they stay in DriverList and
 			// are disposed on the next boot.
 			foreach (var drv in DriverList)
@@ -297,10 +297,10 @@ namespace ScApplicationBus
 					foreach (var avt in drv.Value.Avators)
 					{
 						var ent = new AvatorEntry();
-						// The cid is the key across all engines. If two live drivers report the
-						// same cid, Add throws and the rebuild stops partway.
-						Cid2DriverMap.Add(avt.Key, drv.Value);
-						AvatorList2.Add  (avt.Key, ent);
+						// The cid is the key across all engines. A cid that two live drivers
+						// report, as the two keys of one engine do, is mapped once.
+						Cid2DriverMap[avt.Key] = drv.Value;
+						AvatorList2  [avt.Key] = ent;
 						ent.AvatorName   = avt.Value.AvatorName;
 						ent.cid          = avt.Key;
 						ent.DisplayIndex = avt.Value.DisplayIndex;

@@ -26,10 +26,11 @@ namespace ScBridge.Tests
         public void BootListsTheInstalledVoicesOfTheSelectedEngines()
         {
             ScProdDrivers drivers = new ScProdDrivers();
-            drivers.BootDrivers(new Dictionary<EnumScDriver, bool> { { EnumScDriver.VOICEVOX, true }, { EnumScDriver.VOICEPEAK, true }, { EnumScDriver.SOFTALK, true }, { EnumScDriver.CEVIO_AI, false } }, Lookups.Create());
+            drivers.BootDrivers(new Dictionary<EnumScDriver, bool> { { EnumScDriver.VOICEVOX, true }, { EnumScDriver.VOICEPEAK, true }, { EnumScDriver.SOFTALK, true }, { EnumScDriver.CEVIO_AI, false }, { EnumScDriver.AIVOICE, true }, { EnumScDriver.AIVOICE_EDITOR, true } }, Lookups.Create());
 
-            // SofTalk is installed for 32-bit only; the alias 2002 is left out of the name list.
-            Assert.Equal(new Dictionary<int, string> { { 2001, "Aoi" }, { 50001, "Ren" }, { 3001, "Mika" }, { 60001, "Sho" } }, drivers.AvatorListString());
+            // SofTalk is installed for 32-bit only; the alias 2002 is left out of the name list;
+            // both keys of AI VOICE boot one engine, whose voice is listed once.
+            Assert.Equal(new Dictionary<int, string> { { 2001, "Aoi" }, { 50001, "Ren" }, { 3001, "Mika" }, { 60001, "Sho" }, { 90000, "Akari" } }, drivers.AvatorListString());
             Dictionary<int, AvatorEntry> entity = drivers.AvatorListEntity();
             Assert.True(entity[2002].IsAlias);
             Assert.False(entity[2001].IsAlias || entity[2001].IsOutsideList);
@@ -39,6 +40,18 @@ namespace ScBridge.Tests
 
             drivers.BootDrivers(new Dictionary<EnumScDriver, bool> { { EnumScDriver.CEVIO_AI, true } }, Lookups.Create());
             Assert.Equal(new Dictionary<int, string> { { 70000, "Tsubasa" } }, drivers.AvatorListString());
+        }
+
+        [Fact]
+        public void ABootThatFailsRoutesNoCidToTheOldDrivers()
+        {
+            ScProdDrivers drivers = Boot(EnumScDriver.VOICEVOX);
+            // Two definitions with one preset make the VoiceVox driver's constructor throw.
+            Dictionary<string, ScProdAvator2Driver[]> broken = new Dictionary<string, ScProdAvator2Driver[]> { { "VoiceVox", new[] { new ScProdAvator2Driver(2001, "Aoi", "Aoi", 0, 0), new ScProdAvator2Driver(2001, "Aoi", "Aoi", 0, 1) } } };
+
+            Assert.Throws<AggregateException>(() => drivers.BootDrivers(new Dictionary<EnumScDriver, bool> { { EnumScDriver.VOICEVOX, true } }, broken));
+            Assert.Empty(drivers.AvatorListString());
+            Assert.Throws<KeyNotFoundException>(() => drivers.Talk(2001, "hello"));
         }
 
         /// <summary>
@@ -59,7 +72,7 @@ namespace ScBridge.Tests
             {
                 AppDomain domain = AppDomain.CreateDomain("boot" + i, null, AppDomain.CurrentDomain.SetupInformation);
                 domain.DoCallBack(BootEveryEngine);
-                Assert.Equal(6, domain.GetData("voices"));
+                Assert.Equal(7, domain.GetData("voices"));
                 AppDomain.Unload(domain);
             }
         }
