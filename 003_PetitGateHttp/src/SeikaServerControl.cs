@@ -594,9 +594,11 @@ namespace PetitGateHttp
                 WebRequest req = SetupWebReq(urlStr);
                 req.Method = "POST";
                 req.ContentType = "application/json";
-                // The request body must be written before GetResponse; once the response is
-                // fetched, the request stream can no longer be written.
-                rqjs.WriteObject(req.GetRequestStream(), rp);
+                // The request body must be written, and its stream closed, before GetResponse.
+                using (Stream rqstream = req.GetRequestStream())
+                {
+                    rqjs.WriteObject(rqstream, rp);
+                }
                 // WebRequest.GetResponse throws a WebException for 4xx and 5xx statuses, so the
                 // else branch below is reached only for non-OK statuses that are not treated as
                 // errors.
@@ -605,7 +607,7 @@ namespace PetitGateHttp
                     if (res.StatusCode == HttpStatusCode.OK)
                     {
                         // Get timeframes
-                        wav_time = double.Parse(res.Headers["X-Seikaservercompact-Wavtime"]);
+                        wav_time = double.Parse(res.Headers["X-Seikaservercompact-Wavtime"], System.Globalization.CultureInfo.InvariantCulture);
                         // A JSON answer, with or without a charset suffix such as
                         // "application/json; charset=utf-8", carries messages.
                         if (res.ContentType.StartsWith("application/json"))
