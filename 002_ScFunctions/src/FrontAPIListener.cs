@@ -98,7 +98,15 @@ namespace ScFunctions
             // Detached first because HostInit attaches the handler to the replacement host; the
             // discarded host must not call back into this listener.
             this.Host.Faulted -= this.FaultedMessage;
-            this.Host.Close();
+            // A faulted host can't be closed, only aborted.
+            if (this.Host.State == CommunicationState.Faulted)
+            {
+                this.Host.Abort();
+            }
+            else
+            {
+                this.Host.Close();
+            }
         }
 
         /// <summary>

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Diagnostics;
+using System.IO;
+using System.Reflection;
 using System.ServiceModel;
 using ScApplicationBus;
 using PetitGate;
@@ -53,12 +55,12 @@ namespace ScFunctions
         /// <summary>
         /// 32bit側の本体
         /// </summary>
-        private string GateExe32 = @".\PetitGate32w.exe";
+        private string GateExe32 = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "PetitGate32w.exe");
 
         /// <summary>
         /// 64bit側の本体
         /// </summary>
-        private string GateExe64 = @".\PetitGate64w.exe";
+        private string GateExe64 = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "PetitGate64w.exe");
 
         /// <summary>
         /// 32bit側プロセス
@@ -118,7 +120,9 @@ namespace ScFunctions
         public void Open()
         {
             // Handlers are attached before either process starts so that an early exit of a helper
-            // is still reported.
+            // is still reported; detached first, so that an Open after a crash attaches them once.
+            Proc32.Exited -= new EventHandler(Exit_Process32);
+            Proc64.Exited -= new EventHandler(Exit_Process64);
             Proc32.Exited += new EventHandler(Exit_Process32);
             Proc64.Exited += new EventHandler(Exit_Process64);
 
@@ -961,8 +965,8 @@ namespace ScFunctions
         /// </summary>
         private void Boot32()
         {
-            // The path is relative, so it resolves against the current working directory, not the
-            // folder this assembly is in.
+            // The gates are started from the folder this assembly is in, whatever the working
+            // directory.
             Proc32.StartInfo.FileName = GateExe32;
             // Hidden only takes effect because UseShellExecute defaults to true on .NET Framework.
             Proc32.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;

@@ -4,6 +4,8 @@ using System.Linq;
 using System.Text;
 using System.Diagnostics;
 using System.Net;
+using System.IO;
+using System.Reflection;
 
 namespace ScFunctions
 {
@@ -19,7 +21,7 @@ namespace ScFunctions
         /// </summary>
         string[] Args;
 
-        string WebGateExe64 = @".\PetitGateHttpw.exe";
+        string WebGateExe64 = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "PetitGateHttpw.exe");
         Process WebGateProc64 = new Process();
         public event CallEventHandlerMessage OnMessage;
         public delegate void CallEventHandlerMessage(MessageEventArgs e);

@@ -70,9 +70,19 @@ namespace ScFunctions
             // 指定の場所から起動したプロセスは、殺しとく
             //
 
-            Process[] ptarget2 = (from c in ptargets
-                                  where execFullpath == c.Modules[0].FileName
-                                  select c).ToArray();
+            Process[] ptarget2 = ptargets.Where(c =>
+            {
+                // A process whose modules can't be read (elevated, another user's, other bitness)
+                // can't be shown to come from here, so it is left running.
+                try
+                {
+                    return execFullpath == c.Modules[0].FileName;
+                }
+                catch (Exception)
+                {
+                    return false;
+                }
+            }).ToArray();
 
             // Only exact, case-sensitive matches on the first module path are stopped.
             foreach (Process pt in ptarget2)
@@ -92,8 +102,8 @@ namespace ScFunctions
 
         private static void Killer32(string target)
         {
-            // Resolved from the current directory, not the assembly folder that Killer uses.
-            string execFullpath = @".\PetitKiller32.exe";
+            // Resolved from the assembly folder, as Killer does, not from the current directory.
+            string execFullpath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "PetitKiller32.exe");
 
             var proc = new Process
             {
