@@ -347,7 +347,7 @@ namespace ScFunctions
                 }
                 else
                 {
-                    readMaxSize = Convert.ToInt32((seekPoint + 1) / blockAlign);
+                    readMaxSize = Convert.ToInt32((seekPoint + 1) / blockAlign * reader.WaveFormat.Channels);
                     seekPoint = 0;
                 }
 
@@ -387,19 +387,30 @@ namespace ScFunctions
         public double GetWaveTime()
         {
             TimeSpan ts = new TimeSpan(0, 0, 0);
+            string monoFilePath = null;
 
             using (AudioFileReader wr = new AudioFileReader(waveFilePath))
             {
-                //2 Channels(ステレオ)を 1Channel(モノラル)に変換
-                var stereoToMono = new StereoToMonoSampleProvider(wr);
-                stereoToMono.LeftVolume = 0f;   //左チャンネルの音量は0% 
-                stereoToMono.RightVolume = 1f;  //右チャンネルの音量は100%
+                // A mono file, as StopCapture leaves it, is only measured.
+                if (wr.WaveFormat.Channels == 2)
+                {
+                    //2 Channels(ステレオ)を 1Channel(モノラル)に変換
+                    var stereoToMono = new StereoToMonoSampleProvider(wr);
+                    stereoToMono.LeftVolume = 0f;   //左チャンネルの音量は0%
+                    stereoToMono.RightVolume = 1f;  //右チャンネルの音量は100%
 
-                // Overwrites waveFilePath with a 16-bit mono copy of itself while it is still open
-                // for reading.
-                WaveFileWriter.CreateWaveFile16(waveFilePath, stereoToMono);
-                // TotalTime is taken from the reader opened before the rewrite.
+                    // The 16-bit mono copy goes to a temp file, moved over waveFilePath once the
+                    // reader has closed it.
+                    monoFilePath = Path.GetTempFileName();
+                    WaveFileWriter.CreateWaveFile16(monoFilePath, stereoToMono);
+                }
+                // TotalTime is the same before and after the rewrite.
                 ts = wr.TotalTime;
+            }
+            if (monoFilePath != null)
+            {
+                File.Copy(monoFilePath, waveFilePath, true);
+                File.Delete(monoFilePath);
             }
 
             if (ts.TotalMilliseconds != 0)
@@ -431,31 +442,35 @@ namespace ScFunctions
             catch (Exception ex)
             {
                 Console.WriteLine("f2sd:{0}", ex.Message);
+                return false;
             }
 
-            // Returns true even when playback failed; errors only reach the console.
             return true;
         }
 
         public string GetDefaultMMDeviceName()
         {
-            var device = new MMDeviceEnumerator();
-            MMDevice mdevice = device.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
-            return mdevice.FriendlyName;
+            using (var device = new MMDeviceEnumerator())
+            using (MMDevice mdevice = device.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia))
+            {
+                return mdevice.FriendlyName;
+            }
         }
 
         public string[] GetMMDeviceNames()
         {
-            var device = new MMDeviceEnumerator();
-
-            List<string> names = new List<string>();
-
-            foreach (var endpoint in device.EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active))
+            using (var device = new MMDeviceEnumerator())
             {
-                names.Add(endpoint.FriendlyName);
-            }
+                List<string> names = new List<string>();
 
-            return names.ToArray();
+                foreach (var endpoint in device.EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active))
+                {
+                    names.Add(endpoint.FriendlyName);
+                    endpoint.Dispose();
+                }
+
+                return names.ToArray();
+            }
         }
 
         /// <summary>
@@ -466,28 +481,33 @@ namespace ScFunctions
         {
             MMDevice mDevice = null;
 
-            //要求デバイス名が指定しているデバイスを探す
-            if (mmDeviceName == "")
+            using (MMDeviceEnumerator enumerator = new MMDeviceEnumerator())
             {
-                //デバイス名が無指定の場合はデフォルトデバイスを返す
-                mDevice = new MMDeviceEnumerator().GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
-            }
-            else
-            {
-                foreach (var mmDev in new MMDeviceEnumerator().EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active))
+                //要求デバイス名が指定しているデバイスを探す
+                if (mmDeviceName == "")
                 {
-                    // Matches the friendly name exactly, and the first match wins.
-                    if (mmDev.FriendlyName == mmDeviceName)
-                    {
-                        mDevice = mmDev;
-                        break;
-                    }
+                    //デバイス名が無指定の場合はデフォルトデバイスを返す
+                    mDevice = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
                 }
-
-                //デバイス名が違う場合はデフォルトデバイスを返す
-                if (mDevice == null)
+                else
                 {
-                    mDevice = new MMDeviceEnumerator().GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
+                    foreach (var mmDev in enumerator.EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active))
+                    {
+                        // Matches the friendly name exactly, and the first match wins; the devices
+                        // passed over are released.
+                        if (mmDev.FriendlyName == mmDeviceName)
+                        {
+                            mDevice = mmDev;
+                            break;
+                        }
+                        mmDev.Dispose();
+                    }
+
+                    //デバイス名が違う場合はデフォルトデバイスを返す
+                    if (mDevice == null)
+                    {
+                        mDevice = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
+                    }
                 }
             }
 
