@@ -296,30 +296,31 @@ namespace ScFunctions
             int cidReal = ReplaceCidMap.ContainsKey(e.cid) ? ReplaceCidMap[e.cid] : e.cid;
             if (e.effect != null)
             {
-                try
+                // Each effect is set on its own, so one that fails skips none of the others.
+                foreach (KeyValuePair<string, decimal> kvp in e.effect)
                 {
-                    foreach (KeyValuePair<string, decimal> kvp in e.effect)
+                    try
                     {
                         PetitClient.SetEffect(cidReal, (EnumVoiceEffect)Enum.Parse(typeof(EnumVoiceEffect), kvp.Key), kvp.Value);
                     }
-                }
-                catch (Exception)
-                {
+                    catch (Exception)
+                    {
 
+                    }
                 }
             }
             if (e.emotion != null)
             {
-                try
+                foreach (KeyValuePair<string, decimal> kvp in e.emotion)
                 {
-                    foreach (KeyValuePair<string, decimal> kvp in e.emotion)
+                    try
                     {
                         PetitClient.SetEmotion(cidReal, kvp.Key, kvp.Value);
                     }
-                }
-                catch (Exception)
-                {
+                    catch (Exception)
+                    {
 
+                    }
                 }
             }
         }
@@ -345,15 +346,21 @@ namespace ScFunctions
                 if (MMDeviceCapture)
                 {
                     CapCtrl.StartCapture(e.filePath);
-                    if (e.talkTexts != null)
+                    try
                     {
-                        cursec = PetitClient.Talk(cidReal, e.talkTexts);
+                        if (e.talkTexts != null)
+                        {
+                            cursec = PetitClient.Talk(cidReal, e.talkTexts);
+                        }
+                        else
+                        {
+                            cursec = PetitClient.Talk(cidReal, e.talkText);
+                        }
                     }
-                    else
+                    finally
                     {
-                        cursec = PetitClient.Talk(cidReal, e.talkText);
+                        CapCtrl.StopCapture();
                     }
-                    CapCtrl.StopCapture();
                 }
                 else
                 {
