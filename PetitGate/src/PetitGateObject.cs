@@ -66,7 +66,7 @@ namespace PetitGate
 
         public void SetAvator(int cid)
         {
-            this.Drivers.SetAvatror(cid);
+            this.Drivers.SetAvator(cid);
         }
 
         public double Talk(int cid, string talkText)

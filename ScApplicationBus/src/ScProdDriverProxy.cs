@@ -18,7 +18,7 @@ namespace ScApplicationBus
         /// </summary>
         private string DllPath = Path.GetDirectoryName(Assembly.GetCallingAssembly().Location);
 
-        public Dictionary<int, dynamic> Devicese = new Dictionary<int, dynamic>();
+        public Dictionary<int, dynamic> Devices = new Dictionary<int, dynamic>();
 
         public Dictionary<int, dynamic> Avator2Device { get; } = new Dictionary<int, dynamic>();
         public Dictionary<int, int> Avator2DeviceIndex { get; } = new Dictionary<int, int>();
@@ -26,7 +26,7 @@ namespace ScApplicationBus
 
         public ScProdDriverProxy()
         {
-            Devicese.Clear();
+            Devices.Clear();
             Avator2Device.Clear();
             Avator2DeviceIndex.Clear();
             Avators.Clear();
@@ -50,15 +50,15 @@ namespace ScApplicationBus
             {
                 // cid advances for every listed driver, live or not, so each index matches the
                 // driver's position in devs.
-                Devicese[cid] = dev;
-                if (Devicese[cid].IsAlive)
+                Devices[cid] = dev;
+                if (Devices[cid].IsAlive)
                 {
-                    foreach (var avator in Devicese[cid].AvatorList)
+                    foreach (var avator in Devices[cid].AvatorList)
                     {
 
                         // Add throws on a duplicate voice key, so two drivers that expose the same
                         // key stop this loop with an exception.
-                        Avator2Device.Add(avator.Key, Devicese[cid]);
+                        Avator2Device.Add(avator.Key, Devices[cid]);
                         Avator2DeviceIndex.Add(avator.Key, cid);
                         Avators.Add(avator.Key, avator.Value);
 
@@ -88,21 +88,21 @@ namespace ScApplicationBus
 
                         // The instance is held as dynamic, so IsAlive, AvatorList and the other
                         // members are resolved only at run time.
-                        Devicese[i] = Activator.CreateInstance(assembly.GetType($"ScDriver.{dev.Value.DriverName}.ScDeviceDriver"));
-                        if (Devicese[i].IsAlive)
+                        Devices[i] = Activator.CreateInstance(assembly.GetType($"ScDriver.{dev.Value.DriverName}.ScDeviceDriver"));
+                        if (Devices[i].IsAlive)
                         {
-                            dev.Value.DriverName = Devicese[i].ScDriverName;
-                            dev.Value.DriverVersion = Devicese[i].ScDriverVersion;
+                            dev.Value.DriverName = Devices[i].ScDriverName;
+                            dev.Value.DriverVersion = Devices[i].ScDriverVersion;
                             // Bitness comes from the current process, because the drivers are
                             // loaded into it.
                             dev.Value.Platform = Environment.Is64BitProcess ? 64 : 32;
 
-                            foreach (var avator in Devicese[i].AvatorList)
+                            foreach (var avator in Devices[i].AvatorList)
                             {
 
                                 // Keys added before a duplicate-key exception stay in all three
                                 // maps, pointing at this driver's slot.
-                                Avator2Device.Add(avator.Key, Devicese[i]);
+                                Avator2Device.Add(avator.Key, Devices[i]);
                                 Avator2DeviceIndex.Add(avator.Key, i);
                                 Avators.Add(avator.Key, avator.Value);
 
@@ -119,7 +119,7 @@ namespace ScApplicationBus
                     catch (Exception ex)
                     {
                         Console.WriteLine("loader fail: {0},{1}", dev.Value.PhDriverName, ex.Message);
-                        if (Devicese.ContainsKey(i))
+                        if (Devices.ContainsKey(i))
                         {
                             i++;
                         }
@@ -163,7 +163,7 @@ namespace ScApplicationBus
         {
             List<DeviceEntry> devices = new List<DeviceEntry>();
 
-            foreach (var dev in Devicese)
+            foreach (var dev in Devices)
             {
                 // The drivers are held as dynamic; each is described as ScDrvLoader records it.
                 DeviceEntry entry = new DeviceEntry(true, dev.Value.GetType().Assembly.GetName().Name, dev.Value.ScDriverName);

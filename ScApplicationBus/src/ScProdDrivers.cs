@@ -405,7 +405,7 @@ namespace ScApplicationBus
 		/// <summary>
 		/// 指定したアバターにする
 		/// </summary>
-		public void SetAvatror(int cid)
+		public void SetAvator(int cid)
 		{
 			Cid2DriverMap[cid].SetAvator(cid);
 		}

@@ -107,7 +107,7 @@ namespace PetitGateHttpw
                     Reply(context, 200, new Message[] { });
                     break;
                 case "CID":
-                    Drivers.SetAvatror(cid);
+                    Drivers.SetAvator(cid);
                     Reply(context, 200, new Dictionary<string, int> { { "cid", cid } });
                     break;
                 case "SAVE2":
@@ -126,7 +126,7 @@ namespace PetitGateHttpw
         private static void Save(HttpListenerContext context, int cid)
         {
             RequestParam rp = (RequestParam)Serializer(typeof(RequestParam)).ReadObject(context.Request.InputStream);
-            Drivers.SetAvatror(cid);
+            Drivers.SetAvator(cid);
             string[] texts = rp.talktexts != null && rp.talktexts.Length > 0 ? rp.talktexts : new[] { rp.talktext };
             if (texts.All(string.IsNullOrEmpty))
             {

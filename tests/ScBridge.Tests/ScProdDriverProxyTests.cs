@@ -40,7 +40,7 @@ namespace ScBridge.Tests
             List<DeviceEntry> devices = proxy.GetDevices();
             Assert.Equal(new[] { "VoiceVox", "VoiceVox", "CeVioAi" }, devices.Select(d => d.DriverName));
             Assert.All(devices, d => Assert.Equal(("ScDriver", "1.0.0.0", 64), (d.PhDriverName, d.DriverVersion, d.Platform)));
-            Assert.Equal("CeVioAi", proxy.Devicese[proxy.Avator2DeviceIndex[70000]].ScDriverName);
+            Assert.Equal("CeVioAi", proxy.Devices[proxy.Avator2DeviceIndex[70000]].ScDriverName);
             Assert.Equal(0, proxy.Avator2DeviceIndex[50000]);
         }
     }
