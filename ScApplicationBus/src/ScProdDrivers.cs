@@ -52,9 +52,9 @@ namespace ScApplicationBus
 		{
 			// A copy is taken before clearing, so the caller gets a list that later messages will
 			// not change. When there are no entries, an empty list is returned.
-			List<string> k = Logs.GetRange(0, Logs.Count);
+			List<string> logs = Logs.GetRange(0, Logs.Count);
 			Logs.Clear();
-			return k;
+			return logs;
 		}
 
 		///////////////////////////////////////////

@@ -175,8 +175,8 @@ namespace ScFunctions
                         // Sized for one second of audio, assuming 4-byte float samples as
                         // AudioFileReader delivers them; e.g. 48000 Hz stereo gives 48000*2*4 =
                         // 384000 bytes per chunk.
-                        int bytesPerSample = wr.WaveFormat.SampleRate * wr.WaveFormat.Channels * 4;
-                        byte[] buffer = new byte[bytesPerSample];
+                        int bytesPerSecond = wr.WaveFormat.SampleRate * wr.WaveFormat.Channels * 4;
+                        byte[] buffer = new byte[bytesPerSecond];
 
                         if (TrimSilentData)
                         {
@@ -196,16 +196,16 @@ namespace ScFunctions
 
                         while (readPosition < endPosition)
                         {
-                            if (readPosition + bytesPerSample < endPosition)
+                            if (readPosition + bytesPerSecond < endPosition)
                             {
-                                bytesRequired = bytesPerSample;
+                                bytesRequired = bytesPerSecond;
                             }
                             else
                             {
                                 // Shortens the last chunk so reading stops exactly at endPosition;
                                 // e.g. read at 900, chunk 384, end 1000 gives 384-(1284-1000)=100
                                 // bytes.
-                                bytesRequired = bytesPerSample - Convert.ToInt32(readPosition + bytesPerSample - endPosition);
+                                bytesRequired = bytesPerSecond - Convert.ToInt32(readPosition + bytesPerSecond - endPosition);
                             }
 
                             bytesRead = wr.Read(buffer, 0, bytesRequired); //読み込む
@@ -450,8 +450,8 @@ namespace ScFunctions
 
         public string GetDefaultMMDeviceName()
         {
-            using (var device = new MMDeviceEnumerator())
-            using (MMDevice mdevice = device.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia))
+            using (var enumerator = new MMDeviceEnumerator())
+            using (MMDevice mdevice = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia))
             {
                 return mdevice.FriendlyName;
             }
@@ -459,11 +459,11 @@ namespace ScFunctions
 
         public string[] GetMMDeviceNames()
         {
-            using (var device = new MMDeviceEnumerator())
+            using (var enumerator = new MMDeviceEnumerator())
             {
                 List<string> names = new List<string>();
 
-                foreach (var endpoint in device.EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active))
+                foreach (var endpoint in enumerator.EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active))
                 {
                     names.Add(endpoint.FriendlyName);
                     endpoint.Dispose();

@@ -70,7 +70,7 @@ namespace ScFunctions
             // 指定の場所から起動したプロセスは、殺しとく
             //
 
-            Process[] ptarget2 = ptargets.Where(c =>
+            Process[] ptargetsFromHere = ptargets.Where(c =>
             {
                 // A process whose modules can't be read (elevated, another user's, other bitness)
                 // can't be shown to come from here, so it is left running.
@@ -85,7 +85,7 @@ namespace ScFunctions
             }).ToArray();
 
             // Only exact, case-sensitive matches on the first module path are stopped.
-            foreach (Process pt in ptarget2)
+            foreach (Process pt in ptargetsFromHere)
             {
                 try
                 {
