@@ -314,7 +314,7 @@ namespace ScFunctions
             }
 
             //Sync playpos before get posision
-            double startPos = ((Double)noStartPoint / (Double)reader.WaveFormat.SampleRate) * 1000;
+            double startPos = ((double)noStartPoint / reader.WaveFormat.SampleRate) * 1000;
             reader.CurrentTime = TimeSpan.FromMilliseconds(startPos);
             long result = reader.Position;
 
@@ -373,7 +373,7 @@ namespace ScFunctions
             }
 
             //Sync playpos before get posision
-            double endPos = ((Double)noEndPoint / (Double)reader.WaveFormat.SampleRate) * 1000;
+            double endPos = ((double)noEndPoint / reader.WaveFormat.SampleRate) * 1000;
             // Converts the count of non-silent frames to a byte position in the same way as
             // GetStartDuration.
             reader.CurrentTime = TimeSpan.FromMilliseconds(endPos);

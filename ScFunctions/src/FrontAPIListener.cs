@@ -263,8 +263,7 @@ namespace ScFunctions
             // Not wrapped in try, so handler exceptions reach the WCF call as a fault. A handler
             // must be attached: the null result of ?. makes the cast to double throw
             // InvalidOperationException. The listener, not the incoming sender, is passed on.
-            double start = (double)this.OnTalk?.Invoke(this, e);
-            return start;
+            return (double)this.OnTalk?.Invoke(this, e);
         }
 
         public void TalkAsync(
@@ -278,8 +277,7 @@ namespace ScFunctions
         {
             // As in Talk, a missing OnCheckCid handler makes the cast throw
             // InvalidOperationException.
-            int counter = (int)this.OnCheckCid?.Invoke(cid);
-            return counter;
+            return (int)this.OnCheckCid?.Invoke(cid);
         }
 
         public void ShutdownService()

@@ -996,8 +996,7 @@ namespace ScFunctions
             IPetitGateObject ret = cf32.CreateChannel();
 
             //IContextChannelのDefaultは１分　非同期で動かすなら、タイムアウトを２４時間にしておく
-            TimeSpan ts = new TimeSpan(24, 0, 0);
-            (ret as IContextChannel).OperationTimeout = ts;
+            (ret as IContextChannel).OperationTimeout = new TimeSpan(24, 0, 0);
 
             //接続が開通するまで待つ
             while (cf32.State != CommunicationState.Opened)
@@ -1018,8 +1017,7 @@ namespace ScFunctions
             IPetitGateObject ret = cf64.CreateChannel();
 
             //IContextChannelのDefaultは１分　非同期で動かすなら、タイムアウトを２４時間にしておく
-            TimeSpan ts = new TimeSpan(24, 0, 0);
-            (ret as IContextChannel).OperationTimeout = ts;
+            (ret as IContextChannel).OperationTimeout = new TimeSpan(24, 0, 0);
 
             //接続が開通するまで待つ
             while (cf64.State != CommunicationState.Opened)

@@ -156,8 +156,7 @@ namespace ScFunctions
             // Under ConcurrencyMode.Single this call holds the service until the handler returns,
             // so calls from other clients, Shutdown included, wait behind it. With no OnWCFTalk
             // handler the cast throws InvalidOperationException.
-            double start = (double)this.OnWCFTalk?.Invoke(this, ea);
-            return start;
+            return (double)this.OnWCFTalk?.Invoke(this, ea);
         }
 
         public double Talk2(
@@ -174,8 +173,7 @@ namespace ScFunctions
             ea.filePath = filepath;
             ea.effect = effects;
             ea.emotion = emotions;
-            double start = (double)this.OnWCFTalk?.Invoke(this, ea);
-            return start;
+            return (double)this.OnWCFTalk?.Invoke(this, ea);
         }
 
         public void TalkAsync(
@@ -227,8 +225,7 @@ namespace ScFunctions
             ea.emotion = emotions;
             // Raises OnWCFTalk, like Talk, so Save and Talk reach the same handler with the same
             // arguments.
-            double start = (double)this.OnWCFTalk?.Invoke(this, ea);
-            return start;
+            return (double)this.OnWCFTalk?.Invoke(this, ea);
         }
 
         public double Save2(
@@ -245,16 +242,14 @@ namespace ScFunctions
             ea.filePath = filepath;
             ea.effect = effects;
             ea.emotion = emotions;
-            double start = (double)this.OnWCFTalk?.Invoke(this, ea);
-            return start;
+            return (double)this.OnWCFTalk?.Invoke(this, ea);
         }
 
         public int CheckCid(int cid)
         {
             // With no handler the cast throws InvalidOperationException, which the client receives
             // as a fault.
-            int counter = (int)this.OnWCFCheckCid?.Invoke(cid);
-            return counter;
+            return (int)this.OnWCFCheckCid?.Invoke(cid);
         }
 
         public void ProductScan()
